@@ -73,9 +73,8 @@ namespace EAAlsarexAddin {
 			string request = "<request id=\"" + (requestID++) + "\">" + requestText + "</request>";
 			
 			// Create POST data and convert it to a byte array:
-			ASCIIEncoding code = new ASCIIEncoding();
-			// ASCIIEncoding turns every non-ASCII character into '?', so only ASCII text reaches
-			// the server unchanged.
+			UTF8Encoding code = new UTF8Encoding();
+			// UTF-8 carries every character, so non-ASCII text reaches the server unchanged.
 			byte[] postData = code.GetBytes(request);
 			
 			// Create HTTP request:
@@ -104,7 +103,7 @@ namespace EAAlsarexAddin {
 				// Set the HTTP method and what we want to send to the server:
 				http_request.Method = "POST";
 				// ContentLength must be set before GetRequestStream. It counts bytes, which for
-				// ASCII equals the character count.
+				// UTF-8 can exceed the character count.
 				http_request.ContentLength = postData.Length;
 				Stream requestStream = http_request.GetRequestStream();
 				requestStream.Write(postData, 0, postData.Length);
@@ -117,6 +116,9 @@ namespace EAAlsarexAddin {
 					// Parse response XML:
 					StreamReader reader = new StreamReader(response.GetResponseStream());
 					string response_text = reader.ReadToEnd();
+					// Closing the body frees the connection for the requests that the callbacks
+					// below send while this response is still open.
+					reader.Close();
 					// With no successCallback the body is read but never parsed, so <error>
 					// elements are not reported either.
 					if (successCallback != null) {

@@ -55,6 +55,7 @@ namespace EAAlsarexAddin
 
         private void InitializeComponent()
         {
+            this.components = new System.ComponentModel.Container();
             this.progessTextBox = new System.Windows.Forms.RichTextBox();
             this.synchroniseButton = new System.Windows.Forms.Button();
             this.cancelButton = new System.Windows.Forms.Button();
@@ -545,6 +546,8 @@ namespace EAAlsarexAddin
                     alsarexAPI.login(username.Text, password.Text,
                         delegate(int user_obj_id)
                         {
+                            loggedIn = true;
+
                             // persist settings
                             Properties.Settings.Default.url = serverURL.Text;
                             Properties.Settings.Default.username = username.Text;
