@@ -180,6 +180,24 @@ namespace EAAlsarexAddin.Tests {
 		}
 
 		[Fact]
+		public void SynchroniseAsksForAPackageAndAProgramOrProject() {
+			Synchronise window = login("demo");
+			TreeView projects = find<TreeView>(window, "projectTreeView");
+			Button synchroniseButton = find<Button>(window, "synchroniseButton");
+			int messages = 0;
+			whenShown<Form>(box => { messages++; box.Close(); }, window);
+			projects.SelectedNode = projects.Nodes[0].Nodes[1];
+			synchroniseButton.PerformClick();
+
+			find<TreeView>(window, "packageTreeView").Nodes[0].Checked = true;
+			whenShown<Form>(box => { messages++; box.Close(); }, window);
+			projects.SelectedNode = projects.Nodes[0];
+			synchroniseButton.PerformClick();
+			Assert.Equal(2, messages);
+			Assert.DoesNotContain("Selected", find<RichTextBox>(window, "progessTextBox").Text);
+		}
+
+		[Fact]
 		public void CancelAfterLoginClosesTheWindowAndLogsOut() {
 			Synchronise window = login("demo");
 			AlsarexAPI api = window.alsarexAPI;

@@ -40,13 +40,13 @@ namespace EAAlsarexAddin.Tests {
 			return (T) parent.Controls.Find(name, true)[0];
 		}
 
-		// Runs action on the form of type T once a modal loop shows it.
-		protected static void whenShown<T>(Action<T> action) where T : Form {
+		// Runs action on the form of type T, other than owner, once a modal loop shows it.
+		protected static void whenShown<T>(Action<T> action, Form owner = null) where T : Form {
 			Timer timer = new Timer();
 			timer.Interval = 50;
 			timer.Tick += delegate {
 				foreach (Form form in Application.OpenForms) {
-					if (form is T && form.Visible) {
+					if (form is T && form.Visible && form != owner) {
 						timer.Dispose();
 						action((T) form);
 						return;
