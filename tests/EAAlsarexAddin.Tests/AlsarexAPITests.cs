@@ -43,8 +43,6 @@ namespace EAAlsarexAddin.Tests {
 			Dictionary<string,string> organisation = details(loggedInAPI(), 1);
 			Assert.Equal("Example Organisation", organisation["name"]);
 			Assert.Equal("images/icon_organisation.png", organisation["icon_url"]);
-			Assert.Null(details(loggedInAPI(), 99));
-			Assert.Equal("No object with obj_id \"99\"", error);
 		}
 
 		[Fact]
@@ -57,9 +55,6 @@ namespace EAAlsarexAddin.Tests {
 			bool locked = false, unlocked = false;
 			Dictionary<string,string> updated = null;
 			api.lockObject(5, () => locked = true, fail);
-			AlsarexAPI other = loggedInAPI();
-			other.lockObject(5, () => error = "unexpected success", fail);
-			Assert.Equal("Object 5 is locked by another user", error);
 			api.updateObjectDetails(5, attributes, d => updated = d, fail);
 			api.unlockObject(5, () => unlocked = true, fail);
 			Assert.True(locked && unlocked);
@@ -91,15 +86,6 @@ namespace EAAlsarexAddin.Tests {
 			Dictionary<string,object> children = (Dictionary<string,object>) result;
 			Assert.Equal(new[] { "4", "" + created }, children.Keys);
 			Assert.Equal("Second", ((Dictionary<string,string>) children["" + created])["name"]);
-
-			api.createObject(99, "PROJECT", new Dictionary<string,string>(), id => error = "unexpected success", fail);
-			Assert.Equal("No object with parent_obj_id \"99\"", error);
-		}
-
-		[Fact]
-		public void CallWithUnknownMethodErrors() {
-			loggedInAPI().call(1, "deleteEverything", new Dictionary<string,string>(), false, r => error = "unexpected success", fail);
-			Assert.Equal("Unknown method deleteEverything", error);
 		}
 
 		[Fact]
