@@ -177,7 +177,11 @@ namespace EAAlsarexAddin {
 			using (HttpWebResponse response = http_request.GetResponse() as HttpWebResponse) {
 				// Check the response:
 				if (response.StatusCode == HttpStatusCode.OK) {
-					img = Image.FromStream(response.GetResponseStream());
+					// The image reads its stream for as long as it lives, so it gets a copy that stays
+					// open after the response is closed.
+					MemoryStream imageData = new MemoryStream();
+					response.GetResponseStream().CopyTo(imageData);
+					img = Image.FromStream(imageData);
 				} else {
 					alert("ERROR: Unexpected HTTP response status = " + response.StatusCode);
 				}
@@ -326,7 +330,8 @@ namespace EAAlsarexAddin {
 		
 		/// <summary>
 		/// Values with a newline, &lt;, &gt;, " or &amp; go in a CDATA child. All other values are
-		/// sent inline in a value attribute, where none of these characters can appear. Names are
+		/// sent inline in a value attribute, where none of these characters can appear; their tabs and
+		/// carriage returns go as character references, which the attribute keeps. Names are
 		/// always escaped. attributes must not be null, and neither may any of its values.
 		/// </summary>
 		public void updateObjectDetails(int obj_id, Dictionary<string,string> attributes, 
@@ -343,7 +348,7 @@ namespace EAAlsarexAddin {
 				   ) {
 					requestText += "<attribute name=\"" + name + "\"><![CDATA[" + this.cdataEncode(value) + "]]></attribute>";
 				} else {
-					requestText += "<attribute name=\"" + name + "\" value=\"" + value + "\"/>";
+					requestText += "<attribute name=\"" + name + "\" value=\"" + value.Replace("\t", "&#9;").Replace("\r", "&#13;") + "\"/>";
 				}
 			}
 			requestText += "</update_object_details>";
@@ -417,7 +422,7 @@ namespace EAAlsarexAddin {
 				   ) {
 					requestText += "<attribute name=\"" + name + "\"><![CDATA[" + this.cdataEncode(value) + "]]></attribute>";
 				} else {
-					requestText += "<attribute name=\"" + name + "\" value=\"" + value + "\"/>";
+					requestText += "<attribute name=\"" + name + "\" value=\"" + value.Replace("\t", "&#9;").Replace("\r", "&#13;") + "\"/>";
 				}
 			}
 			requestText += "</update_object_details>";
@@ -487,7 +492,7 @@ namespace EAAlsarexAddin {
 				   ) {
 					requestText += "<attribute name=\"" + name + "\"><![CDATA[" + this.cdataEncode(value) + "]]></attribute>";
 				} else {
-					requestText += "<attribute name=\"" + name + "\" value=\"" + value + "\"/>";
+					requestText += "<attribute name=\"" + name + "\" value=\"" + value.Replace("\t", "&#9;").Replace("\r", "&#13;") + "\"/>";
 				}
 			}
 			requestText += "</create_object>";
@@ -621,7 +626,7 @@ namespace EAAlsarexAddin {
 				   ) {
 					requestText += "<parameter name=\"" + name + "\"><![CDATA[" + this.cdataEncode(value) + "]]></parameter>";
 				} else {
-					requestText += "<parameter name=\"" + name + "\" value=\"" + value + "\"/>";
+					requestText += "<parameter name=\"" + name + "\" value=\"" + value.Replace("\t", "&#9;").Replace("\r", "&#13;") + "\"/>";
 				}
 			}
 			requestText += "</call>";

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 
 namespace EAAlsarexAddin
@@ -120,7 +122,7 @@ namespace EAAlsarexAddin
             this.password.PasswordChar = '*';
             this.password.Size = new System.Drawing.Size(284, 20);
             this.password.TabIndex = 3;
-            this.password.Text = Properties.Settings.Default.password;
+            this.password.Text = unprotect(Properties.Settings.Default.password);
             // 
             // usernameLabel
             // 
@@ -206,7 +208,7 @@ namespace EAAlsarexAddin
             this.proxyPassword.PasswordChar = '*';
             this.proxyPassword.Size = new System.Drawing.Size(284, 20);
             this.proxyPassword.TabIndex = 6;
-            this.proxyPassword.Text = Properties.Settings.Default.proxy_password;
+            this.proxyPassword.Text = unprotect(Properties.Settings.Default.proxy_password);
             // 
             // proxyPasswordLabel
             // 
@@ -370,7 +372,7 @@ namespace EAAlsarexAddin
             this.panel1.Controls.Add(this.projectTreeViewLabel);
             this.panel1.Controls.Add(this.projectTreeView);
 
-            this.panel1.ResumeLayout(false);
+            this.ResumeLayout(false);
             this.PerformLayout();
         }
 
@@ -380,6 +382,25 @@ namespace EAAlsarexAddin
             this.panel1.Controls.Remove(this.packageTreeView);
             this.panel1.Controls.Remove(this.projectTreeViewLabel);
             this.panel1.Controls.Remove(this.projectTreeView);
+        }
+
+        // The passwords are saved encrypted for the current user, not as plain text. A value that
+        // does not decrypt (none saved yet, or one saved as plain text) gives an empty field.
+        private static string protect(string text)
+        {
+            return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(text), null, DataProtectionScope.CurrentUser));
+        }
+
+        private static string unprotect(string text)
+        {
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(text), null, DataProtectionScope.CurrentUser));
+            }
+            catch (Exception)
+            {
+                return "";
+            }
         }
 
         private void addLine(string text)
@@ -551,10 +572,10 @@ namespace EAAlsarexAddin
                             // persist settings
                             Properties.Settings.Default.url = serverURL.Text;
                             Properties.Settings.Default.username = username.Text;
-                            Properties.Settings.Default.password = password.Text;
+                            Properties.Settings.Default.password = protect(password.Text);
                             Properties.Settings.Default.proxy_server = proxyServer.Text;
                             Properties.Settings.Default.proxy_username = proxyUsername.Text;
-                            Properties.Settings.Default.proxy_password = proxyPassword.Text;
+                            Properties.Settings.Default.proxy_password = protect(proxyPassword.Text);
                             Properties.Settings.Default.Save();
 
                             removePhase0();
@@ -897,7 +918,7 @@ namespace EAAlsarexAddin
                         int folder_obj_id = int.Parse(child["obj_id"]);
                         string folderName = child["name"];
 
-                        alsarex_package_names.Add(folderName, folder_obj_id);
+                        alsarex_package_names[folderName] = folder_obj_id;
                     }
 
                     // synchronise selected folders
@@ -1005,7 +1026,7 @@ namespace EAAlsarexAddin
                         int requirement_obj_id = int.Parse(child["obj_id"]);
                         string reference = child["reference"];
 
-                        requirements.Add(reference, requirement_obj_id);
+                        requirements[reference] = requirement_obj_id;
                     }
 
                     // synchronise requirements
@@ -1252,7 +1273,7 @@ namespace EAAlsarexAddin
                         int folder_obj_id = int.Parse(child["obj_id"]);
                         string folderName = child["name"];
 
-                        folders.Add(folderName, folder_obj_id);
+                        folders[folderName] = folder_obj_id;
                     }
 
                     // synchronise selected folders

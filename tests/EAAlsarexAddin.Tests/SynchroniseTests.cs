@@ -76,6 +76,9 @@ namespace EAAlsarexAddin.Tests {
 			Synchronise next = new Synchronise(repository);
 			windows.Add(next);
 			Assert.Equal(url, find<TextBox>(next, "serverURL").Text);
+			Assert.Equal("demo", find<MaskedTextBox>(next, "password").Text);
+			object settings = typeof(Synchronise).Assembly.GetType("EAAlsarexAddin.Properties.Settings").GetProperty("Default").GetValue(null);
+			Assert.NotEqual("demo", settings.GetType().GetProperty("password").GetValue(settings));
 		}
 
 		[Fact]
@@ -141,8 +144,8 @@ namespace EAAlsarexAddin.Tests {
 			Assert.Equal(0, form.getNewObjectID());
 		}
 
-		private Synchronise synchronise() {
-			Synchronise window = login("demo");
+		private Synchronise synchronise(Synchronise window = null) {
+			window = window ?? login("demo");
 			TreeView packages = find<TreeView>(window, "packageTreeView");
 			packages.Nodes[0].Checked = true;
 			packages.Nodes[1].Checked = true;
@@ -177,6 +180,22 @@ namespace EAAlsarexAddin.Tests {
 			Assert.DoesNotContain("New folder created", progress);
 			Assert.Equal(login["obj_id"], child(api, functional, "REQUIREMENT", "REQ-001")["obj_id"]);
 			Assert.Equal("<b>Log in</b>\n\nChanged.", child(api, functional, "REQUIREMENT", "REQ-001")["description"]);
+		}
+
+		[Fact]
+		public void SynchroniseFillsAFolderThatRepeatsAReference() {
+			AlsarexAPI api = loggedInAPI();
+			int folder = 0;
+			api.createObject(5, "FOLDER", new Dictionary<string,string> { { "name", "Requirements Model" } }, id => folder = id, null);
+			for (int i = 0; i < 2; i++)
+				api.createObject(folder, "REQUIREMENT", new Dictionary<string,string> { { "reference", "R-1" } }, id => { }, null);
+			Synchronise window = login("demo");
+			int alerts = 0;
+			Timer watch = whenShown<Form>(box => { alerts++; box.Close(); }, window);
+			synchronise(window);
+			watch.Dispose();
+			Assert.Equal(0, alerts);
+			Assert.Equal("FOLDER", child(api, folder, "FOLDER", "Functional")["type"]);
 		}
 
 		[Fact]

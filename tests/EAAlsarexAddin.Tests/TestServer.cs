@@ -40,8 +40,9 @@ namespace EAAlsarexAddin.Tests {
 			return (T) parent.Controls.Find(name, true)[0];
 		}
 
-		// Runs action on the form of type T, other than owner, once a modal loop shows it.
-		protected static void whenShown<T>(Action<T> action, Form owner = null) where T : Form {
+		// Runs action on the form of type T, other than owner, once a modal loop shows it. Disposing
+		// the returned timer stops the watch.
+		protected static Timer whenShown<T>(Action<T> action, Form owner = null) where T : Form {
 			Timer timer = new Timer();
 			timer.Interval = 50;
 			timer.Tick += delegate {
@@ -54,6 +55,7 @@ namespace EAAlsarexAddin.Tests {
 				}
 			};
 			timer.Start();
+			return timer;
 		}
 	}
 }
