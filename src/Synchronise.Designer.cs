@@ -94,7 +94,7 @@ namespace EAAlsarexAddin
             this.synchroniseButton.TabIndex = 7;
             this.synchroniseButton.Text = "Login";
             this.synchroniseButton.UseVisualStyleBackColor = true;
-            this.synchroniseButton.Click += new System.EventHandler(this.countButton_Click);
+            this.synchroniseButton.Click += new System.EventHandler(this.synchroniseButton_Click);
             // 
             // cancelButton
             // 
@@ -554,7 +554,7 @@ namespace EAAlsarexAddin
 
 
 
-        private void countButton_Click(object sender, EventArgs e)
+        private void synchroniseButton_Click(object sender, EventArgs e)
         {
             switch (phase)
             {
