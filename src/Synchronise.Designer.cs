@@ -12,7 +12,7 @@ namespace EAAlsarexAddin
     {
         private System.ComponentModel.IContainer components;
 
-        private System.Windows.Forms.RichTextBox progessTextBox;
+        private System.Windows.Forms.RichTextBox progressTextBox;
         private System.Windows.Forms.Button synchroniseButton;
         private System.Windows.Forms.Button cancelButton;
         private System.Windows.Forms.Label passwordLabel;
@@ -58,7 +58,7 @@ namespace EAAlsarexAddin
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            this.progessTextBox = new System.Windows.Forms.RichTextBox();
+            this.progressTextBox = new System.Windows.Forms.RichTextBox();
             this.synchroniseButton = new System.Windows.Forms.Button();
             this.cancelButton = new System.Windows.Forms.Button();
             this.passwordLabel = new System.Windows.Forms.Label();
@@ -78,13 +78,13 @@ namespace EAAlsarexAddin
             this.panel1.SuspendLayout();
             this.SuspendLayout();
             // 
-            // progessTextBox
+            // progressTextBox
             // 
-            this.progessTextBox.Location = new System.Drawing.Point(15, 277);
-            this.progessTextBox.Name = "progessTextBox";
-            this.progessTextBox.Size = new System.Drawing.Size(432, 199);
-            this.progessTextBox.TabIndex = 9;
-            this.progessTextBox.Text = "";
+            this.progressTextBox.Location = new System.Drawing.Point(15, 277);
+            this.progressTextBox.Name = "progressTextBox";
+            this.progressTextBox.Size = new System.Drawing.Size(432, 199);
+            this.progressTextBox.TabIndex = 9;
+            this.progressTextBox.Text = "";
             // 
             // synchroniseButton
             // 
@@ -222,7 +222,7 @@ namespace EAAlsarexAddin
             // panel1 - serves as a canvas to add new controls
             // 
             this.panel1.BackColor = System.Drawing.SystemColors.ControlLight;
-            this.panel1.Controls.Add(this.progessTextBox);
+            this.panel1.Controls.Add(this.progressTextBox);
             this.panel1.Controls.Add(this.proxyPasswordLabel);
             this.panel1.Controls.Add(this.synchroniseButton);
             this.panel1.Controls.Add(this.proxyPassword);
@@ -406,22 +406,22 @@ namespace EAAlsarexAddin
         private void addLine(string text)
         {
             // Set the current caret position to the end
-            progessTextBox.SelectionColor = Color.Black;
-            progessTextBox.AppendText(text + Environment.NewLine);
+            progressTextBox.SelectionColor = Color.Black;
+            progressTextBox.AppendText(text + Environment.NewLine);
 
             // Scroll it automatically
-            progessTextBox.ScrollToCaret();
+            progressTextBox.ScrollToCaret();
             this.Refresh();
         }
 
         private void addErrorLine(string text)
         {
             // Set the current caret position to the end
-            progessTextBox.SelectionColor = Color.Red;
-            progessTextBox.AppendText(text + Environment.NewLine);
+            progressTextBox.SelectionColor = Color.Red;
+            progressTextBox.AppendText(text + Environment.NewLine);
 
             // Scroll it automatically
-            progessTextBox.ScrollToCaret();
+            progressTextBox.ScrollToCaret();
             this.Refresh();
         }
 
@@ -559,7 +559,7 @@ namespace EAAlsarexAddin
             switch (phase)
             {
                 case 0:
-                    progessTextBox.ResetText();
+                    progressTextBox.ResetText();
 
                     alsarexAPI = new AlsarexAPI(serverURL.Text, proxyServer.Text, proxyUsername.Text, proxyPassword.Text);
                    

@@ -84,7 +84,7 @@ namespace EAAlsarexAddin.Tests {
 		[Fact]
 		public void WrongPasswordShowsTheErrorAndKeepsTheLoginFields() {
 			Synchronise window = login("wrong");
-			RichTextBox progress = find<RichTextBox>(window, "progessTextBox");
+			RichTextBox progress = find<RichTextBox>(window, "progressTextBox");
 			progress.Select(progress.Text.IndexOf("ERROR: Wrong username or password"), 5);
 			Assert.Equal(Color.Red.ToArgb(), progress.SelectionColor.ToArgb());
 			Assert.Single(window.Controls.Find("serverURL", true));
@@ -157,7 +157,7 @@ namespace EAAlsarexAddin.Tests {
 
 		[Fact]
 		public void SynchroniseCopiesThePackagesAndUpdatesThemOnTheSecondRun() {
-			string progress = find<RichTextBox>(synchronise(), "progessTextBox").Text;
+			string progress = find<RichTextBox>(synchronise(), "progressTextBox").Text;
 			Assert.Contains("ERROR: No alias set for requirement \"Unnumbered requirement\"", progress);
 			Assert.Contains("New dependency added", progress);
 			Assert.Contains("New scenario dependency added", progress);
@@ -175,7 +175,7 @@ namespace EAAlsarexAddin.Tests {
 				Assert.Equal("REQUIREMENT", child(api, useCases, "REQUIREMENT", reference)["type"]);
 
 			repository.GetElementByID(1).Notes = "Changed.";
-			progress = find<RichTextBox>(synchronise(), "progessTextBox").Text;
+			progress = find<RichTextBox>(synchronise(), "progressTextBox").Text;
 			Assert.Contains("Requirement \"REQ-001\" already exists. Updating...", progress);
 			Assert.DoesNotContain("New folder created", progress);
 			Assert.Equal(login["obj_id"], child(api, functional, "REQUIREMENT", "REQ-001")["obj_id"]);
@@ -213,7 +213,7 @@ namespace EAAlsarexAddin.Tests {
 			projects.SelectedNode = projects.Nodes[0];
 			synchroniseButton.PerformClick();
 			Assert.Equal(2, messages);
-			Assert.DoesNotContain("Selected", find<RichTextBox>(window, "progessTextBox").Text);
+			Assert.DoesNotContain("Selected", find<RichTextBox>(window, "progressTextBox").Text);
 		}
 
 		[Fact]
