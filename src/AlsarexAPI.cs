@@ -192,14 +192,14 @@ namespace EAAlsarexAddin {
 		/*
 		 * Encode any characters that have a special meaning in XML:
 		 */
-		protected string xmlEncode(string String) {
+		protected string xmlEncode(string value) {
 			// & must go first; otherwise the & in "&lt;" would be encoded again, giving
 			// "&amp;lt;".
-			String = String.Replace("&", "&amp;");
-			String = String.Replace("<", "&lt;");
-			String = String.Replace(">", "&gt;");
-			String = String.Replace("\"","&quot;");
-			return String;
+			value = value.Replace("&", "&amp;");
+			value = value.Replace("<", "&lt;");
+			value = value.Replace(">", "&gt;");
+			value = value.Replace("\"","&quot;");
+			return value;
 		}
 		
 		/*
