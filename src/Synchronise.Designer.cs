@@ -1635,23 +1635,21 @@ namespace EAAlsarexAddin
                 {
                     if (element.Alias != "")
                     {
-                        int client_obj_id;
+                        int element_obj_id;
 
-                        if (obj_id_map.TryGetValue(element.Alias, out client_obj_id))
+                        if (obj_id_map.TryGetValue(element.Alias, out element_obj_id))
                         {
 
-                            EA.Collection connectorCollection = element.Connectors;
-
                             // find connections
-                            foreach (EA.Connector connector in connectorCollection)
+                            foreach (EA.Connector connector in element.Connectors)
                             {
                                 EA.Element clientElement = Repository.GetElementByID(connector.ClientID);
                                 EA.Element supplierElement = Repository.GetElementByID(connector.SupplierID);
 
-                                int client_obj_id2 = 0;
-                                int supplier_obj_id2 = 0;
+                                int client_obj_id = 0;
+                                int supplier_obj_id = 0;
 
-                                if (!obj_id_map.TryGetValue(clientElement.Alias, out client_obj_id2))
+                                if (!obj_id_map.TryGetValue(clientElement.Alias, out client_obj_id))
                                 {
                                     addErrorLine("Could not find client obj_id for \"" + clientElement.Alias + "\"");
 
@@ -1659,11 +1657,11 @@ namespace EAAlsarexAddin
                                     addLine("   Connector type " + connector.Type);
                                     addLine("             metatype" + connector.MetaType);
                                     addLine("             stereotype" + connector.Stereotype);
-                                    addLine("             supplier " + supplierElement.Alias + " obj_id=" + supplier_obj_id2);
+                                    addLine("             supplier " + supplierElement.Alias + " obj_id=" + supplier_obj_id);
                                     addLine("             direction " + connector.Direction);
                                 }
 
-                                if (!obj_id_map.TryGetValue(supplierElement.Alias, out supplier_obj_id2))
+                                if (!obj_id_map.TryGetValue(supplierElement.Alias, out supplier_obj_id))
                                 {
                                     addErrorLine("Could not find supplier obj_id for \"" + supplierElement.Alias + "\"");
 
@@ -1671,24 +1669,24 @@ namespace EAAlsarexAddin
                                     addLine("   Connector type " + connector.Type);
                                     addLine("             metatype" + connector.MetaType);
                                     addLine("             stereotype" + connector.Stereotype);
-                                    addLine("             client " + clientElement.Alias + " obj_id=" + client_obj_id2);
+                                    addLine("             client " + clientElement.Alias + " obj_id=" + client_obj_id);
                                     addLine("             direction " + connector.Direction);
                                 }
 
-                                if (client_obj_id2 > 0 && supplier_obj_id2 > 0)
+                                if (client_obj_id > 0 && supplier_obj_id > 0)
                                 {
 
                                     // output connector info.
                                     addLine("   Connector type " + connector.Type);
                                     addLine("             metatype" + connector.MetaType);
                                     addLine("             stereotype" + connector.Stereotype);
-                                    addLine("             client " + clientElement.Alias + " obj_id="+ client_obj_id2);
-                                    addLine("             supplier " + supplierElement.Alias + "obj_id=" + supplier_obj_id2);
+                                    addLine("             client " + clientElement.Alias + " obj_id="+ client_obj_id);
+                                    addLine("             supplier " + supplierElement.Alias + "obj_id=" + supplier_obj_id);
                                     addLine("             direction " + connector.Direction);
 
                                     if (connector.Direction == "Source -> Destination")
                                     {
-                                        alsarexAPI.addDependency(client_obj_id2, supplier_obj_id2,
+                                        alsarexAPI.addDependency(client_obj_id, supplier_obj_id,
                                             delegate(int new_obj_id)
                                             {
                                                 addLine("New dependency added: " + new_obj_id);
@@ -1716,7 +1714,7 @@ namespace EAAlsarexAddin
                                         addLine("            name = \"" + scenario.Name + "\"");
                                         addLine("            obj_id = " + scenario_obj_id);
 
-                                        alsarexAPI.addDependency(client_obj_id, scenario_obj_id,
+                                        alsarexAPI.addDependency(element_obj_id, scenario_obj_id,
                                             delegate(int new_obj_id)
                                             {
                                                 addLine("New scenario dependency added: " + new_obj_id);
@@ -1739,7 +1737,7 @@ namespace EAAlsarexAddin
                                         addLine("            alias = \"" + requirement.Alias + "\"");
                                         addLine("            obj_id = " + requirement_obj_id);
 
-                                        alsarexAPI.addDependency(client_obj_id, requirement_obj_id,
+                                        alsarexAPI.addDependency(element_obj_id, requirement_obj_id,
                                             delegate(int new_obj_id)
                                             {
                                                 addLine("New requirement dependency added: " + new_obj_id);
