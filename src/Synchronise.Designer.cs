@@ -861,10 +861,10 @@ namespace EAAlsarexAddin
                             addAlsarexNodes(int.Parse(child["obj_id"]), childNode, false, false, true);
                         }
 
-                        // load add new project node
-                        TreeNode addProjectNode = new System.Windows.Forms.TreeNode();
-                        addProjectNode.Name = parent_obj_id.ToString();
-                        addProjectNode.Text = "Add new sub-project";
+                        // load add new sub-project node
+                        TreeNode addSubProjectNode = new System.Windows.Forms.TreeNode();
+                        addSubProjectNode.Name = parent_obj_id.ToString();
+                        addSubProjectNode.Text = "Add new sub-project";
                         if (addSubProjectImageIndex == -1)
                         {
                             // cache icon
@@ -874,16 +874,16 @@ namespace EAAlsarexAddin
                                 imageList.Images.Add(newIconImage);
                                 addSubProjectImageIndex = imageList.Images.Count - 1;
 
-                                addProjectNode.ImageIndex = addSubProjectImageIndex;
-                                addProjectNode.SelectedImageIndex = addSubProjectImageIndex;
+                                addSubProjectNode.ImageIndex = addSubProjectImageIndex;
+                                addSubProjectNode.SelectedImageIndex = addSubProjectImageIndex;
                             }
                         }
                         else
                         {
                             // use cached new icon
-                            addProjectNode.ImageIndex = addSubProjectImageIndex;
+                            addSubProjectNode.ImageIndex = addSubProjectImageIndex;
                         }
-                        parentNode.Nodes.Add(addProjectNode);
+                        parentNode.Nodes.Add(addSubProjectNode);
                     },
                     delegate(String errorMessage)
                     {
